@@ -1,0 +1,18 @@
+using Etiquetas.Core.Model;
+using System.Globalization;
+using FS = System.FormattableString;
+
+namespace Etiquetas.Core.Printing;
+
+public static class LanguageEncoders
+{
+    public static ILanguageEncoder For(PrinterLanguage language) => language switch
+    {
+        PrinterLanguage.Zpl => new ZplEncoder(),
+        PrinterLanguage.Tspl => new TsplEncoder(),
+        PrinterLanguage.Dpl => new DplEncoder(),
+        _ => new ZplEncoder(),
+    };
+
+    internal static string Inv(FS s) => s.ToString(CultureInfo.InvariantCulture);
+}
