@@ -1,4 +1,5 @@
 using Avalonia.Media;
+using Etiquetas.App.Services;
 using Etiquetas.Core.Model;
 using Etiquetas.Core.Rendering;
 using SkiaSharp;
@@ -63,7 +64,7 @@ public static class Options
 
     public static EnumOption[] VerticalAligns { get; } =
     {
-        new(VerticalAlign.Top, "Arriba"), new(VerticalAlign.Center, "Medio"), new(VerticalAlign.Bottom, "Abajo"),
+        new(VerticalAlign.Top, "Arriba"), new(VerticalAlign.Middle, "Medio"), new(VerticalAlign.Bottom, "Abajo"),
     };
 
     public static EnumOption[] LineDirections { get; } =
@@ -74,8 +75,8 @@ public static class Options
 
     public static EnumOption[] VariableKinds { get; } =
     {
-        new(VariableKind.Fixed, "Valor fijo"), new(VariableKind.Counter, "Contador"),
-        new(VariableKind.Column, "Columna de planilla"), new(VariableKind.DateTime, "Fecha / hora"),
+        new(VariableKind.Text, "Valor fijo"), new(VariableKind.Counter, "Contador"),
+        new(VariableKind.DataColumn, "Columna de planilla"), new(VariableKind.Date, "Fecha / hora"),
     };
 
     public static EnumOption[] Languages { get; } =
@@ -89,7 +90,7 @@ public static class Options
 
     public static EnumOption[] MediaTypes { get; } =
     {
-        new(MediaType.GapLabel, "Espacio entre etiquetas (Gap)"),
+        new(MediaType.Gap, "Espacio entre etiquetas (Gap)"),
         new(MediaType.BlackMark, "Con marca negra"),
         new(MediaType.Continuous, "Papel continuo"),
     };

@@ -11,7 +11,7 @@ public static class Converters
 {
     public static readonly IValueConverter ShowsSampleValue =
         new FuncValueConverter<VariableKind, bool>(k =>
-            k == VariableKind.Text || k == VariableKind.LetterImages);
+            k == VariableKind.Text || k == VariableKind.DataColumn);
 
     public static readonly IValueConverter IsEqual =
         new FuncValueConverter<object?, object?, bool>((value, parameter) =>

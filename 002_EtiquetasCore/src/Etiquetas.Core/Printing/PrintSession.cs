@@ -66,8 +66,7 @@ public static class PrintJob
     /// <summary>True when the same label comes out at every position, so one
     /// label can be sent with the whole run as its copy count.</summary>
     private static bool AllLabelsEqual(LabelDocument doc, PrintRequest req)
-        => req.Data is null && doc.Variables.All(v =>
-            v.Kind is VariableKind.Serial or VariableKind.Fixed or VariableKind.Sensor);
+        => req.Data is null && doc.Variables.All(v => v.Kind != VariableKind.Counter);
 
     /// <summary>Every block of the job, in order: header, optional calibration,
     /// one block per label (or a single block for the whole run when every label

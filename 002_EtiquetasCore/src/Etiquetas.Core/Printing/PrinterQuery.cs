@@ -50,7 +50,7 @@ public static partial class PrinterQuery
         if (fields.Length < 4 || !int.TryParse(fields[3].Trim(), out int length) || length <= 0)
             return null;
         return new MediaMeasurement(Math.Round(Units.DotsToMm(length, dpi), 1),
-                                    RecordedMm: null, response);
+                                    GapMm: null, response);
     }
 
     [GeneratedRegex(@"PAPER=[ \t]*([0-9.,]+)[ \t]*([a-z""]*)", RegexOptions.IgnoreCase)]

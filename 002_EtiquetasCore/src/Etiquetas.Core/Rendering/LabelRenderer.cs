@@ -74,12 +74,12 @@ public sealed class LabelRenderer : IDisposable
             h = Math.Max(SnapToDots(h, options.SnapDpi), DotMm(options.SnapDpi));
         }
 
-        var rot = obj.SupportsRotation ? obj.Rotation : Rotation.R0;
-        bool swapped = rot is Rotation.R90 or Rotation.R270;
+        var rot = obj.SupportsRotation ? obj.Rotation : Rotation.Deg0;
+        bool swapped = rot is Rotation.Deg90 or Rotation.Deg270;
 
         canvas.Save();
         canvas.Translate(x + w / 2f, y + h / 2f);
-        if (rot != Rotation.R0)
+        if (rot != Rotation.Deg0)
         {
             canvas.RotateDegrees((float)rot);
         }

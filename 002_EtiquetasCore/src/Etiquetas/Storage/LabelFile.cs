@@ -16,6 +16,7 @@ public static class LabelFile
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         AllowOutOfOrderMetadataProperties = true,
+        IgnoreReadOnlyProperties = true, // lo derivado (KindName, Summary…) no se guarda
         Converters = { new JsonStringEnumConverter() },
     };
 

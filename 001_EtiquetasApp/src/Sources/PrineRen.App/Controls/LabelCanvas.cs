@@ -300,7 +300,7 @@ public sealed class LabelCanvas : Control
 			ApplyEditorStyle();
 			_editor.Arrange(editorRect);
 			_editor.RenderTransform =
-				_editing.Rotation == Rotation.None ? null : new RotateTransform((int)_editing.Rotation);
+				_editing.Rotation == Rotation.Deg0 ? null : new RotateTransform((int)_editing.Rotation);
 			_editor.RenderTransformOrigin = RelativePoint.Center;
 		}
 		return finalSize;
@@ -581,7 +581,7 @@ public sealed class LabelCanvas : Control
 		using SKPictureRecorder recorder = new();
 		SKRect bounds = new(-1000, -1000, (float)doc.WidthMm + 1000, (float)doc.HeightMm + 1000);
 		SKCanvas recordingCanvas = recorder.BeginRecording(bounds);
-		_renderer.Render(recordingCanvas, doc, new RenderOptions
+		_renderer.Render(recordingCanvas, doc, new Etiquetas.Core.Rendering.RenderOptions
 		{
 			Values = doc.SampleValues(),
 			DrawBackground = false,
