@@ -736,8 +736,8 @@ public partial class MainViewModel : ObservableObject
                     {
                         LineDirection.Horizontal => LineDirection.Vertical,
                         LineDirection.Vertical => LineDirection.Horizontal,
-                        LineDirection.Vertical22 => LineDirection.Diagonal22,
-                        _ => LineDirection.Vertical22,
+                        LineDirection.DiagonalDown => LineDirection.DiagonalUp,
+                        _ => LineDirection.DiagonalDown,
                     };
             }
 

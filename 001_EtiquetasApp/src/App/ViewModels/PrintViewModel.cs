@@ -303,7 +303,7 @@ public partial class PrintViewModel : ObservableObject
         PrinterTargets.SaveUpsideDown(SelectedPrinter, s.NetworkHost, s.UpsideDown);   // cada impresora recuerda el suyo
     }
 
-    private Task<IPrintTransport> OpenTransportAsync(PrintSettings settings) =>
+    private Task<IPrintTransport?> OpenTransportAsync(PrintSettings settings) =>
         PrinterTargets.OpenAsync(SelectedPrinter, settings, DocumentName, PickPrintFile,
             PrinterTargets.DriverSettingsFor(_doc.Print, SelectedPrinter));
 

@@ -8,8 +8,6 @@ using Avalonia.VisualTree;
 using Etiquetas.Core.Model;
 using Etiquetas.App.Services;
 using Etiquetas.App.ViewModels;
-using Etiquetas.Core.Project;
-using Etiquetas.Core.Barcodes;
 using Avalonia.Threading;
 using Avalonia.Layout;
 using Avalonia;
@@ -58,6 +56,68 @@ public partial class MainWindow : Window, IDialogService
         AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
         DesktopShortcutItem.IsVisible = DesktopShortcutSeparator.IsVisible = DesktopShortcut.IsSupported;
         Opened += OnOpened;
+
+        // Panel de propiedades: el del tipo del objeto seleccionado.
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.SelectedObject)) ShowPropertiesPanel();
+        };
+    }
+
+    /// <summary>Arma el panel de propiedades del objeto seleccionado, cada uno cerrando con FrameEditor.</summary>
+    private void ShowPropertiesPanel()
+    {
+        LabelObject? selected = _vm.SelectedObject;
+        RectanglePanel.IsVisible = selected is RectangleObject;
+        RectanglePanel.DataContext = selected as RectangleObject;
+        Control? panel = selected switch
+        {
+            TextObject => BuildTextPropertiesPanel(),
+            BarcodeObject => BuildBarcodePanel(),
+            ImageObject => BuildImageSection(),
+            EllipseObject => (Control)XamlClosure_2.Build_10(null!),
+            LineObject => (Control)XamlClosure_2.Build_11(null!),
+            _ => null,
+        };
+        if (panel is not null) panel.DataContext = selected;
+        PropertiesHost.Content = panel;
+    }
+
+    /// <summary>Un campo que el texto usa y el documento no tiene, con el botón para crearlo.</summary>
+    private static Control BuildUnknownFieldItem()
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 4) };
+        var warning = new TextBlock { Foreground = new SolidColorBrush(Color.Parse("#8A4B00")), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+        warning.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding { StringFormat = "⚠ {{{0}}} no existe todavía" });
+        row.Children.Add(warning);
+        var create = new Button { Content = "Crear", Margin = new Thickness(6, 0, 0, 0) };
+        Grid.SetColumn(create, 1);
+        create.Bind(Button.CommandProperty, new Avalonia.Data.Binding("DataContext.CreateFieldCommand")
+        {
+            RelativeSource = new Avalonia.Data.RelativeSource(Avalonia.Data.RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
+        });
+        create.Bind(Button.CommandParameterProperty, new Avalonia.Data.Binding());
+        row.Children.Add(create);
+        return row;
+    }
+
+    /// <summary>Una fuente de la lista, pintada con ella misma; punto amarillo si viene con el programa.</summary>
+    private static Control BuildFontChoiceItem()
+    {
+        var item = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        var dot = new Avalonia.Controls.Shapes.Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };
+        dot.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, dot.GetResourceObservable("BrandYellow"));
+        dot.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(FontChoice.IsBundled)));
+        item.Children.Add(dot);
+        var name = new TextBlock();
+        name.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(nameof(FontChoice.Name)));
+        name.Bind(TextBlock.FontFamilyProperty, new Avalonia.Data.Binding(nameof(FontChoice.Preview)));
+        item.Children.Add(name);
+        var windows = new TextBlock { Text = "Windows", VerticalAlignment = VerticalAlignment.Center };
+        windows.Classes.Add("hint");
+        windows.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(FontChoice.IsWindows)));
+        item.Children.Add(windows);
+        return item;
     }
 
     /// <summary>Archivo a abrir al mostrar la ventana.</summary>
@@ -165,43 +225,20 @@ public partial class MainWindow : Window, IDialogService
         StackPanel? card = button.FindAncestorOfType<StackPanel>();
         if (card?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.Name == "ContentEditor") is not { } editor)
             return;
-        int caret = editor.CaretIndex;
+        var context = new FieldMenuContext { owner = this, editor = editor, caret = editor.CaretIndex };
         var menu = new MenuFlyout();
-        menu.Items.Add(TokenItem("Fecha de hoy", "fecha", "IconCalendar", "La fecha del día en que se imprime"));
-        menu.Items.Add(TokenItem("Fecha de vencimiento", "vencimiento", "IconCalendar", "Fecha de impresión + días o meses (por defecto, 6 meses)"));
-        menu.Items.Add(TokenItem("Hora", "hora", "IconClock", null));
-        menu.Items.Add(TokenItem("Contador (numeración)", "contador", "IconCounter", "Número que aumenta en cada etiqueta: 1, 2, 3…"));
-        menu.Items.Add(TokenItem("Columna de planilla", "columna", "IconData", "Valor de una columna del Excel o CSV"));
+        menu.Items.Add(context.CreateMenuItem("Fecha de hoy", "fecha", "IconCalendar", "La fecha del día en que se imprime"));
+        menu.Items.Add(context.CreateMenuItem("Fecha de vencimiento", "vencimiento", "IconCalendar", "Fecha de impresión + días o meses (por defecto, 6 meses)"));
+        menu.Items.Add(context.CreateMenuItem("Hora", "hora", "IconClock", null));
+        menu.Items.Add(context.CreateMenuItem("Contador (numeración)", "contador", "IconCounter", "Número que aumenta en cada etiqueta: 1, 2, 3…"));
+        menu.Items.Add(context.CreateMenuItem("Columna de planilla", "columna", "IconData", "Valor de una columna del Excel o CSV"));
         if (_vm.Document.Variables.Count > 0)
         {
             menu.Items.Add(new Separator());
             foreach (LabelVariable variable in _vm.Document.Variables)
-                menu.Items.Add(TokenItem("{" + variable.Name + "}", variable.Name, null, null));
+                menu.Items.Add(context.CreateMenuItem("{" + variable.Name + "}", variable.Name));
         }
         menu.ShowAt(button);
-
-        MenuItem TokenItem(string header, string tag, string? icon, string? tip)
-        {
-            var item = new MenuItem
-            {
-                Header = header,
-                Tag = tag,
-                Icon = icon is { } key && this.TryFindResource(key, out object? resource) && resource is Geometry geometry
-                    ? new PathIcon { Data = geometry, Width = 14, Height = 14 }
-                    : null,
-                ToolTip = tip,
-            };
-            item.Click += (_, _) =>
-            {
-                string token = InsertableFields.BuildToken((string)item.Tag!, variable: variable => variable);
-                int at = Math.Min(caret, editor.Text?.Length ?? 0);
-                editor.Text = (editor.Text ?? "").Insert(at, token);
-                editor.CaretIndex = at + token.Length;
-                editor.Focus();
-                editor.RaiseEvent(new TextChangedEventArgs(TextBox.TextChangedEvent));
-            };
-            return item;
-        }
     }
 
     private void FocusTextEditor(LabelObject obj)
@@ -331,7 +368,7 @@ public partial class MainWindow : Window, IDialogService
 
     public Task ShowMessageAsync(string title, string message) => MessageDialog.ShowAsync(this, title, message, "Aceptar");
 
-    public Task<bool> EditLabelSetupAsync(LabelDocument doc, bool isNew) => new LabelSetupDialog(doc, isNew).ShowDialog<bool>(this);
+    public Task<bool> EditLabelSetupAsync(LabelDocument doc, bool initialSetup) => new LabelSetupDialog(doc, initialSetup).ShowDialog<bool>(this);
 
     public async Task ShowPrintDialogAsync(LabelDocument doc, string documentName)
     {

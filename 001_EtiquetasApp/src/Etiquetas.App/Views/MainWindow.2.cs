@@ -10,9 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Etiquetas.Core;
-using Etiquetas.Core.Gif;
-using Etiquetas.Core.Imaging;
-using Etiquetas.Core.Render;
 
 namespace Etiquetas.App.Views
 {
@@ -31,7 +28,7 @@ namespace Etiquetas.App.Views
                 Foreground = new ImmutableSolidColorBrush(0xFF666666),
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            fileName.Bind(TextBlock.TextProperty, new Binding("ImageFileName"));
+            fileName.Bind(TextBlock.TextProperty, new Binding("Name"));
             panel.Children.Add(fileName);
 
             var keepAspect = new CheckBox
@@ -47,7 +44,7 @@ namespace Etiquetas.App.Views
             panel.Children.Add(monoHeader);
 
             var dithering = new CheckBox { Content = "Tramado (para fotos y degradados)" };
-            dithering.Bind(CheckBox.IsCheckedProperty, new Binding("UseDithering"));
+            dithering.Bind(CheckBox.IsCheckedProperty, new Binding("Dither"));
             panel.Children.Add(dithering);
 
             var thresholdGrid = new Grid
@@ -55,7 +52,7 @@ namespace Etiquetas.App.Views
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
                 Margin = new Thickness(0, 4, 0, 0)
             };
-            thresholdGrid.Bind(Visual.IsVisibleProperty, new Binding("!UseDithering"));
+            thresholdGrid.Bind(Visual.IsVisibleProperty, new Binding("!Dither"));
 
             var thresholdLabel = new TextBlock
             {

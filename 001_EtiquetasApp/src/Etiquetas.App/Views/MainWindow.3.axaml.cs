@@ -89,19 +89,19 @@ public partial class MainWindow : Window, Services.IDialogService
         panel.Children.Add(gs1Hint);
 
         var usedFields = new StackPanel();
-        usedFields.Bind(Visual.IsVisibleProperty, FromWindow("HasUsedFields"));
+        usedFields.Bind(Visual.IsVisibleProperty, FromWindow("HasFieldsInSelection"));
         usedFields.Margin = new Thickness(0, 4, 0, 0);
         var usedTitle = new TextBlock { Text = "Campos que usa" };
         usedTitle.Classes.Add("section");
         usedFields.Children.Add(usedTitle);
 
         var variables = new ItemsControl();
-        variables.Bind(ItemsControl.ItemsSourceProperty, FromWindow("UsedVariables"));
+        variables.Bind(ItemsControl.ItemsSourceProperty, FromWindow("FieldsInSelection"));
         variables.ItemTemplate = this.FindResource("VariableEditor") as IDataTemplate;
         usedFields.Children.Add(variables);
 
         var unknownFields = new ItemsControl();
-        unknownFields.Bind(ItemsControl.ItemsSourceProperty, FromWindow("UnknownFields"));
+        unknownFields.Bind(ItemsControl.ItemsSourceProperty, FromWindow("MissingFields"));
         unknownFields.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildUnknownFieldItem());
         usedFields.Children.Add(unknownFields);
         panel.Children.Add(usedFields);
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, Services.IDialogService
         textSizeRow.Children.Add(textSizeLabel);
         var textSize = new NumericUpDown();
         Grid.SetColumn(textSize, 1);
-        textSize.Bind(NumericUpDown.ValueProperty, new Binding("TextSize"));
+        textSize.Bind(NumericUpDown.ValueProperty, new Binding("TextFontSize"));
         textSize.Increment = 1;
         textSize.Minimum = 3;
         textSize.Maximum = 72;
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, Services.IDialogService
         quietRow.Children.Add(quietLabel);
         var quietZone = new NumericUpDown();
         Grid.SetColumn(quietZone, 1);
-        quietZone.Bind(NumericUpDown.ValueProperty, new Binding("QuietZone"));
+        quietZone.Bind(NumericUpDown.ValueProperty, new Binding("QuietZoneModules"));
         quietZone.Minimum = 0;
         quietZone.Maximum = 20;
         quietZone.FormatString = "0";

@@ -15,74 +15,11 @@ using Etiquetas.Core.Model;
 
 namespace Etiquetas.App.Views;
 
-/// <summary>Ventana principal. Maneja los reordenamientos de la grilla y los diálogos del ViewModel.</summary>
+/// <summary>Ventana principal: la tarjeta de edición de cada campo.</summary>
 public partial class MainWindow : Window, IDialogService
 {
-    private bool rearranging;
-
     /// <summary>Tarjeta de edición de cada variable: nombre, tipo y los ajustes propios de ese tipo.</summary>
     public static FuncDataTemplate<object> VariableTemplate { get; } = new((_, _) => BuildVariableEditor());
-
-    public MainWindow(MainViewModel? viewModel = null)
-    {
-        InitializeComponent();
-
-        var vm = viewModel ?? new MainViewModel();
-        DataContext = vm;
-        vm.Dialogs = this;
-    }
-
-    public Task<string?> ShowTextInput(string title, string prompt, string? initial = null)
-        => InputDialog.ShowAsync(this, title, prompt, initial);
-
-    public Task<bool> Confirm(string title, string message)
-        => ConfirmDialog.ShowAsync(this, title, message);
-
-    private void RowUp(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Rearrange(sender, -1);
-
-    private void RowDown(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Rearrange(sender, +1);
-
-    /// <summary>Mueve la fila seleccionada y su elemento del modelo, así ambos quedan alineados.</summary>
-    private void Rearrange(object? sender, int direction)
-    {
-        var item = (sender as Control)?.DataContext;
-        if (item is null || DataContext is not MainViewModel vm || DataGrid is null || rearranging)
-        {
-            return;
-        }
-
-        if (DataGrid.ItemsSource is not IList grid || grid.IndexOf(item) is var from && from < 0)
-        {
-            return;
-        }
-
-        var to = from + direction;
-        if (to < 0 || to >= grid.Count)
-        {
-            return;
-        }
-
-        switch (vm.OrderMode)
-        {
-            case OrderMode.Step:
-                vm.MoveStep(from, to);
-                break;
-            case OrderMode.Cross:
-                if (grid[from] is GridRow a && grid[to] is GridRow b)
-                {
-                    (a.Bracket, b.Bracket) = (b.Bracket, a.Bracket);
-                }
-
-                break;
-            default:
-                return;
-        }
-
-        rearranging = true;
-        DataGrid.SelectedIndex = to;
-        DataGrid.ScrollIntoView(DataGrid.SelectedItem, null);
-        rearranging = false;
-    }
 
     private static Control BuildVariableEditor()
     {
@@ -135,9 +72,9 @@ public partial class MainWindow : Window, IDialogService
         var counterPanel = new WrapPanel();
         counterPanel.Bind(Visual.IsVisibleProperty, KindIs(VariableKind.Counter));
         counterPanel.Children.Add(FieldLabel("Inicio", new Thickness(0, 0, 4, 0)));
-        counterPanel.Children.Add(NumberBox("Start", 64, new Thickness(0, 0, 6, 4)));
+        counterPanel.Children.Add(NumberBox("CounterStart", 64, new Thickness(0, 0, 6, 4)));
         counterPanel.Children.Add(FieldLabel("Paso", new Thickness(0, 0, 4, 0)));
-        counterPanel.Children.Add(NumberBox("Step", 44, new Thickness(0, 0, 6, 4)));
+        counterPanel.Children.Add(NumberBox("CounterStep", 44, new Thickness(0, 0, 6, 4)));
         counterPanel.Children.Add(FieldLabel("Dígitos", new Thickness(0, 0, 4, 0)));
         var digitsBox = new NumericUpDown
         {
@@ -153,8 +90,8 @@ public partial class MainWindow : Window, IDialogService
         content.Children.Add(counterPanel);
 
         var columnBox = new TextBox { Watermark = "Columna de la planilla (vacío = mismo nombre)" };
-        columnBox.Bind(TextBox.TextProperty, new Binding("Column"));
-        columnBox.Bind(Visual.IsVisibleProperty, KindIs(VariableKind.Column));
+        columnBox.Bind(TextBox.TextProperty, new Binding("ColumnName"));
+        columnBox.Bind(Visual.IsVisibleProperty, KindIs(VariableKind.DataColumn));
         content.Children.Add(columnBox);
 
         // Fecha: formato y desplazamiento en días y meses.
@@ -179,9 +116,9 @@ public partial class MainWindow : Window, IDialogService
 
         var offsetPanel = new WrapPanel();
         offsetPanel.Children.Add(FieldLabel("Sumar", new Thickness(0, 0, 4, 0)));
-        offsetPanel.Children.Add(NumberBox("AddDays", 56, new Thickness(0, 0, 4, 4)));
+        offsetPanel.Children.Add(NumberBox("DayOffset", 56, new Thickness(0, 0, 4, 4)));
         offsetPanel.Children.Add(FieldLabel("días y", new Thickness(0, 0, 4, 0)));
-        offsetPanel.Children.Add(NumberBox("AddMonths", 48, new Thickness(0, 0, 4, 4)));
+        offsetPanel.Children.Add(NumberBox("MonthOffset", 48, new Thickness(0, 0, 4, 4)));
         offsetPanel.Children.Add(FieldLabel("meses", default));
         datePanel.Children.Add(offsetPanel);
 

@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Etiquetas.App.Services;
 using Etiquetas.App.ViewModels;
+using Etiquetas.Core.Model;
 
 namespace Etiquetas.App.Views {
     public partial class MainWindow : Window, IDialogService {
@@ -32,7 +33,7 @@ namespace Etiquetas.App.Views {
 
                 var thicknessInput = new NumericUpDown();
                 Grid.SetColumn(thicknessInput, 1);
-                thicknessInput.Bind(NumericUpDown.ValueProperty, new Binding(nameof(OptionsEffects.ForegroundBorderThicknessMm)));
+                thicknessInput.Bind(NumericUpDown.ValueProperty, new Binding(nameof(EllipseObject.StrokeThickness)));
                 thicknessInput.Increment = 0.1m;
                 thicknessInput.Minimum = 0m;
                 thicknessInput.FormatString = "0.##";
@@ -40,7 +41,7 @@ namespace Etiquetas.App.Views {
 
                 var fillCheck = new CheckBox();
                 fillCheck.Content = "Relleno negro";
-                fillCheck.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(OptionsEffects.FillForeground)));
+                fillCheck.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(EllipseObject.Filled)));
                 fillCheck.Margin = new Thickness(0, 4, 0, 0);
                 panel.Children.Add(fillCheck);
 
@@ -71,7 +72,7 @@ namespace Etiquetas.App.Views {
 
                 var thicknessInput = new NumericUpDown();
                 Grid.SetColumn(thicknessInput, 1);
-                thicknessInput.Bind(NumericUpDown.ValueProperty, new Binding(nameof(OptionsEffects.LineThicknessMm)));
+                thicknessInput.Bind(NumericUpDown.ValueProperty, new Binding(nameof(LineObject.StrokeThickness)));
                 thicknessInput.Increment = 0.1m;
                 thicknessInput.Minimum = 0.05m;
                 thicknessInput.FormatString = "0.##";
@@ -91,7 +92,7 @@ namespace Etiquetas.App.Views {
                 directionCombo.ItemsSource = Options.LineDirections;
                 directionCombo.SelectedValueBinding = new Binding("Value");
                 directionCombo.DisplayMemberBinding = new Binding("Label");
-                directionCombo.Bind(SelectingItemsControl.SelectedValueProperty, new Binding(nameof(OptionsEffects.FieldDirection)));
+                directionCombo.Bind(SelectingItemsControl.SelectedValueProperty, new Binding(nameof(LineObject.Direction)));
                 grid.Children.Add(directionCombo);
 
                 panel.Children.Add(new FrameEditor());

@@ -49,7 +49,7 @@ namespace Etiquetas.App.Views
             };
         }
 
-        public static async Task<int> ShowAsync(Window owner, string title, string message, IReadOnlyList<string> buttons)
+        public static async Task<int> ShowAsync(Window owner, string title, string message, params IReadOnlyList<string> buttons)
         {
             var dialog = new MessageDialog(title, message, buttons);
             return await dialog.ShowDialog<int?>(owner) ?? -1;

@@ -14,9 +14,6 @@ namespace Etiquetas.App.Views {
     using Etiquetas.App.Services;
     using Etiquetas.App.Controls;
     using Etiquetas.Core.Model;
-    using Etiquetas.Core.Services;
-    using Etiquetas.Core.Services.Printing;
-    using Etiquetas.Core.Services.Serialization;
     
     
     /// <summary>

@@ -8,8 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using CommunityToolkit.Mvvm.Messaging;
-using Etiquetas.App.Messages;
 using Etiquetas.App.Services;
 using Etiquetas.App.ViewModels;
 using IconControl = Etiquetas.App.Controls.Icon;
@@ -20,13 +18,6 @@ namespace Etiquetas.App.Views;
 
 public partial class MainWindow : Window, IDialogService
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        WeakReferenceMessenger.Default.Register<EditorInsertRequested>(this, (_, m) =>
-            ContentEditor.InsertAtSelection(m.Text));
-    }
-
     private Control BuildTextPropertiesPanel()
     {
         static Binding WindowViewModel(string path) =>
@@ -77,15 +68,15 @@ public partial class MainWindow : Window, IDialogService
         panel.Children.Add(fieldRow);
 
         var usedFields = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
-        usedFields.Bind(Visual.IsVisibleProperty, WindowViewModel("HasUsedFields"));
+        usedFields.Bind(Visual.IsVisibleProperty, WindowViewModel("HasFieldsInSelection"));
         usedFields.Children.Add(new TextBlock { Classes = { "section" }, Text = "Campos que usa" });
         var usedVariables = new ItemsControl();
-        usedVariables.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("UsedVariables"));
+        usedVariables.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("FieldsInSelection"));
         usedVariables.ItemTemplate = this.FindResource("VariableEditor") as IDataTemplate;
         usedFields.Children.Add(usedVariables);
         var usedBuiltInFields = new ItemsControl();
-        usedBuiltInFields.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("UsedBuiltInFields"));
-        usedBuiltInFields.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildUsedFieldItem());
+        usedBuiltInFields.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("MissingFields"));
+        usedBuiltInFields.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildUnknownFieldItem());
         usedFields.Children.Add(usedBuiltInFields);
         panel.Children.Add(usedFields);
 
@@ -144,7 +135,7 @@ public partial class MainWindow : Window, IDialogService
         underlineToggle.Content = new TextBlock { Text = "S", TextDecorations = TextDecorations.Underline };
         styleRow.Children.Add(underlineToggle);
         var invertedToggle = new ToggleButton { Content = "Invertido" };
-        invertedToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("Inverted"));
+        invertedToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("Inverse"));
         ToolTip.SetTip(invertedToggle, "Texto blanco sobre fondo negro");
         styleRow.Children.Add(invertedToggle);
         panel.Children.Add(styleRow);
