@@ -500,5 +500,7 @@ public partial class PrintViewModel : ObservableObject
     partial void OnOffsetYChanged(double value) => SchedulePreview();
     partial void OnUpsideDownChanged(bool value) => SchedulePreview();
     partial void OnFirstRowChanged(int value) { PreviewIndex = 0; SchedulePreview(); }
+    partial void OnLastRowChanged(int value) => SchedulePreview();
+    partial void OnLabelCountChanged(int value) => SchedulePreview();
     partial void OnPreviewIndexChanged(int value) => SchedulePreview();
 }

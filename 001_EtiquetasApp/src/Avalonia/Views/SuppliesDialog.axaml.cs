@@ -55,18 +55,18 @@ public partial class SuppliesDialog : Window
 
         private async void OnOpenWebsite(object? sender, RoutedEventArgs e)
     {
-        await OpenAsync(this, "https://www.tienda-insumos.example/");
+        await OpenAsync(this, VellavoContact.Website);
     }
 
     private async void OnOpenInstagram(object? sender, RoutedEventArgs e)
     {
-        await OpenAsync(this, "https://www.instagram.com/tienda.insumos/");
+        await OpenAsync(this, VellavoContact.Instagram);
     }
 
     private async void OnCopyNumber(object? sender, RoutedEventArgs e)
     {
         if (Clipboard is null) return;
-        await Clipboard.SetTextAsync("+54 9 11 5555-0100");
+        await Clipboard.SetTextAsync(VellavoContact.PhoneDisplay);
         CopyText.Text = "¡Copiado!";
         DispatcherTimer.RunOnce(() => CopyText.Text = "Copiar número", TimeSpan.FromSeconds(2));
     }
