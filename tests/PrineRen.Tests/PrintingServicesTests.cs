@@ -201,4 +201,28 @@ public class PrintingServicesTests
         await PrinterTargets.PrintConfigurationAsync(network, doc.Print, null);
         Assert.Equal("\x02Z\r", await printer.Received.WaitAsync(TimeSpan.FromSeconds(10)));
     }
+
+    [AvaloniaFact]
+    public async Task AWindowsPrinterSetsLanguageAndDpiFromItsNameAndGetsTheJob()
+    {
+        const string tsc = "TSC TTP-244 Pro 300 dpi";
+        PrinterTargets.SimulatedWindowsPrinters = [tsc];
+        try
+        {
+            var doc = Numbered();
+            doc.Print.Connection = PrinterConnection.Windows;
+            var vm = new PrintViewModel(doc, "Numeradas");
+            Assert.Equal((tsc, PrinterLanguage.Tspl, 300), (vm.SelectedPrinter.Name, (PrinterLanguage)vm.Language.Value, vm.Dpi));
+
+            await vm.PrintCommand.ExecuteAsync(null);
+
+            var job = Encoding.Latin1.GetString(PrinterTargets.SimulatedJobs[tsc].Last().Stream.ToArray());
+            Assert.StartsWith("SIZE 50 mm,30 mm", job);
+            Assert.Equal(tsc, doc.Print.PrinterName);
+        }
+        finally
+        {
+            PrinterTargets.SimulatedWindowsPrinters = null;
+        }
+    }
 }

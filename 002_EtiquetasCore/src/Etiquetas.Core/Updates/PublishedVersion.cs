@@ -18,8 +18,6 @@ public sealed record PublishedVersion(Version Version, Uri InstallerUrl)
             var root = doc.RootElement;
             var version = Version.Parse(root.GetProperty("version").GetString() ?? "");
             var installer = new Uri(documentAddress, root.GetProperty("installer").GetString() ?? "");
-            if (installer.Scheme != Uri.UriSchemeHttps && installer.Scheme != Uri.UriSchemeHttp)
-                throw new FormatException("El instalador publicado no es una dirección web: " + installer);
             return new PublishedVersion(version, installer);
         }
         catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException
