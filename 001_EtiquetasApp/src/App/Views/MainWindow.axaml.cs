@@ -270,6 +270,10 @@ public partial class MainWindow : Window, IDialogService
 
         switch (e.Key)
         {
+            case Key.N when ctrl: _vm.NewCommand.Execute(null); break;
+            case Key.O when ctrl: _vm.OpenCommand.Execute(null); break;
+            case Key.S when ctrl: _vm.SaveCommand.Execute(null); break;
+            case Key.P when ctrl: _vm.PrintCommand.Execute(null); break;
             case Key.Z when ctrl && shift: _vm.RedoCommand.Execute(null); break;
             case Key.Z when ctrl: _vm.UndoCommand.Execute(null); break;
             case Key.Y when ctrl: _vm.RedoCommand.Execute(null); break;
