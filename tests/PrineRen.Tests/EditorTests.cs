@@ -160,6 +160,30 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public void TypingInAFieldCardOfTheSelectionKeepsTheCard()
+    {
+        var (window, vm) = Open();
+        vm.InsertTextCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Find<TextBox>(window, "ContentEditor").Text = "Lote {Lote}";
+        vm.CreateFieldCommand.Execute("Lote");
+        Dispatcher.UIThread.RunJobs();
+        TextBox? Card(string watermark) => Find<ContentControl>(window, "PropertiesHost").GetVisualDescendants()
+            .OfType<TextBox>().FirstOrDefault(t => (string?)t.Watermark == watermark);
+
+        var sample = Card("Valor de ejemplo")!;
+        sample.Text = "L";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(sample, Card("Valor de ejemplo"));     // la tarjeta no se rearmó
+        sample.Text = "Lote-A";
+        Assert.Equal("Lote-A", vm.Document.Variables.Single().SampleValue);
+
+        Card("Nombre")!.Text = "Otro";                     // ya no es el campo que usa el texto
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(Card("Valor de ejemplo"));
+    }
+
+    [AvaloniaFact]
     public async Task SavePromptSaveAndReopenAtStartup()
     {
         var dialogs = new ScriptedDialogs { NextPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".etq"), Answer = SaveChangesAnswer.Save };

@@ -805,8 +805,16 @@ public partial class MainViewModel : ObservableObject
 
     public bool HasFieldsInSelection => FieldsInSelection.Count > 0 || MissingFields.Count > 0;
 
+    /// <summary>Lo que muestran hoy las tarjetas de "Campos que usa".</summary>
+    private List<object> _shownFields = [];
+
+    /// <summary>Avisa solo si cambió lo que las tarjetas muestran: rearmarlas destruye la caja en la que se escribe.</summary>
     private void RefreshFields()
     {
+        List<object> shown = [.. FieldsInSelection, .. MissingFields];
+        if (shown.SequenceEqual(_shownFields))
+            return;
+        _shownFields = shown;
         OnPropertyChanged(nameof(FieldsInSelection));
         OnPropertyChanged(nameof(MissingFields));
         OnPropertyChanged(nameof(HasFieldsInSelection));
