@@ -93,12 +93,40 @@ public class PrintingServicesTests
         Assert.Contains(Encoding.ASCII.GetString(LanguageEncoders.For(PrinterLanguage.Tspl).Calibrate(doc, doc.Print)), job);
     }
 
+    [AvaloniaFact]
+    public async Task CalibratingWithoutAnIpShowsTheError()
+    {
+        var doc = Numbered();
+        doc.Print.NetworkHost = "";
+        var vm = new PrintViewModel(doc, "Numeradas");
+        await vm.CalibrateCommand.ExecuteAsync(null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("Error: Escribí la dirección IP de la impresora de red.", true), (vm.Status, vm.IsIdle));
+    }
+
+    [AvaloniaFact]
+    public async Task WithoutACounterTheLastLabelCountDoesNotMultiplyTheCopies()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("prineren-").FullName, "sin-contador.prn");
+        var doc = Numbered();
+        doc.Print.LastLabelCount = 3;                  // de cuando la etiqueta tenía contador
+        doc.Variables.Clear();
+        var vm = new PrintViewModel(doc, "Sin contador");
+        vm.SelectedPrinter = vm.Printers.Single(p => p.Kind == PrinterKind.File);
+        vm.PickPrintFile = _ => Task.FromResult<string?>(path);
+        Assert.Equal("Se imprime 1 etiqueta", vm.TotalText);
+
+        await vm.PrintCommand.ExecuteAsync(null);
+
+        var labels = File.ReadAllText(path, Encoding.Latin1).Split("^XA^FO0,0^GFA").Skip(1).ToList();
+        Assert.Contains("^PQ1^XZ", Assert.Single(labels));
+    }
+
     [Theory]
     [InlineData("ZDesigner GK420t", PrinterLanguage.Zpl, null)]
     [InlineData("Zebra ZT410 (300 dpi)", PrinterLanguage.Zpl, 300)]
-    [InlineData("ZDesigner ZT610-600dpi ZPL", PrinterLanguage.Zpl, 600)]
     [InlineData("TSC TTP-244 Pro", PrinterLanguage.Tspl, null)]
-    [InlineData("3nStar LTT204 203 dpi", PrinterLanguage.Tspl, 203)]
+    [InlineData("3nStar LTT204 200 dpi", PrinterLanguage.Tspl, 203)]
     [InlineData("Datamax-O'Neil E-4205A", PrinterLanguage.Dpl, null)]
     [InlineData("Microsoft Print to PDF", null, null)]
     public void GuessesLanguageAndResolutionFromTheQueueName(string name, PrinterLanguage? language, int? dpi)

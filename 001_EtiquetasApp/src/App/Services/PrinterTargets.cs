@@ -137,11 +137,12 @@ public static class PrinterTargets
         var encoder = LanguageEncoders.For(lang);
         byte[] commands = [.. encoder.JobHeader(doc, settings), .. encoder.Calibrate(doc, settings)];
 
-        if (choice.Kind != PrinterKind.File)
+        var opening = OpenAsync(choice, settings, "Calibración", pickFile, DriverSettingsFor(doc.Print, choice));
+        if (choice.Kind != PrinterKind.File && !opening.IsCompleted)  // sin IP falla en el acto: el aviso no tapa el error
         {
             progress.Report("Conectando con la impresora…");
         }
-        var transport = await OpenAsync(choice, settings, "Calibración", pickFile, DriverSettingsFor(doc.Print, choice));
+        var transport = await opening;
         if (transport == null)
         {
             return new CalibrationResult("", null, false);

@@ -194,7 +194,7 @@ public partial class PrintViewModel : ObservableObject
     {
         Settings = dryRun ? _doc.Print : CurrentSettings(),
         Copies = System.Math.Max(1, Copies),
-        LabelCount = System.Math.Max(1, LabelCount),
+        LabelCount = HasCounters ? System.Math.Max(1, LabelCount) : 1,
         Data = Data,
         FirstRow = System.Math.Max(0, FirstRow - 1),
         LastRow = Data == null ? null : System.Math.Max(0, LastRow - 1)
