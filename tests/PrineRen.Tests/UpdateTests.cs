@@ -1,7 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Etiquetas.App.Services;
+using Etiquetas.App.Views;
 
 namespace PrineRen.Tests;
 
@@ -111,15 +116,15 @@ public class UpdateTests : IDisposable
         File.Delete(path);
     }
 
-    [Fact]
-    public async Task SkippedVersionIsRemembered()
+    [AvaloniaFact]
+    public async Task SkippingAVersionInTheDialogRemembersIt()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("prineren-").FullName);
         using var site = new Site("99.0.0");
-        var published = (await UpdateService.CheckAsync())!;
-        var settings = AppSettings.Load();
-        settings.SkippedVersion = published.Version.ToString(3);   // «Omitir esta versión»
-        settings.Save();
+        var dialog = new UpdateDialog((await UpdateService.CheckAsync())!);
+        dialog.Show();
+        Dispatcher.UIThread.RunJobs();
+        dialog.FindControl<Button>("SkipButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));   // «Omitir esta versión»
         Assert.Equal("99.0.0", AppSettings.Load().SkippedVersion);
     }
 }

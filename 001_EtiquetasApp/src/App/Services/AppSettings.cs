@@ -19,7 +19,7 @@ public sealed class AppSettings
 
     /// <summary>La ruta se calcula en cada uso: así una prueba puede apuntar la carpeta a otro lado.</summary>
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PrineRen", "settings.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PrineRen", "settings.json");
 
     /// <summary>Lee las preferencias; si el archivo no está o está dañado, devuelve las de fábrica.</summary>
     public static AppSettings Load()
