@@ -9,10 +9,12 @@ namespace Etiquetas.Core.Tests;
 
 public class DataTests
 {
-    private static TabularData Csv(string text)
+    private static TabularData Csv(string text) => Csv(new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes(text)).ToArray());
+
+    private static TabularData Csv(byte[] bytes, string ext = ".csv")
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
-        File.WriteAllText(path, text, new UTF8Encoding(true));
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ext);
+        File.WriteAllBytes(path, bytes);
         try { return TabularData.Load(path); }
         finally { File.Delete(path); }
     }
@@ -20,13 +22,26 @@ public class DataTests
     [Fact]
     public void CsvRowsFeedDataColumnVariables()
     {
-        var data = Csv("Producto;Precio\n\"Pan; \"\"casero\"\"\";100\nLeche;80\n");
+        var data = Csv("Producto;Precio\n\"Pan; \"\"casero\"\"\";100\nCaño 1/2\";90\nLeche;80\n");
         var doc = new LabelDocument();
         doc.Variables.Add(new LabelVariable { Name = "Nombre", Kind = VariableKind.DataColumn, ColumnName = "Producto" });
 
-        Assert.Equal(2, data.Rows.Count);
+        Assert.Equal(3, data.Rows.Count);
         Assert.Equal("Pan; \"casero\"", data.RowValues(0)["PRODUCTO"]);
-        Assert.Equal("Leche", PrintJob.ValuesFor(doc, 1, data.RowValues(1))["Nombre"]);
+        Assert.Equal("Caño 1/2\"", data.RowValues(1)["Producto"]);
+        Assert.Equal("Leche", PrintJob.ValuesFor(doc, 2, data.RowValues(2))["Nombre"]);
+    }
+
+    [Fact]
+    public void CsvSavedByExcelAsAnsiOrUnicodeTextKeepsItsLetters()
+    {
+        byte[] ansi = [.. "Precio;Nota\n"u8, 0x80, .. " 5;Ca"u8, 0xF1, 0x6F, 0x96, .. "A\n"u8];
+        Assert.Equal("€ 5", Csv(ansi).RowValues(0)["Precio"]);
+        Assert.Equal("Caño–A", Csv(ansi).RowValues(0)["Nota"]);
+
+        var unicode = Csv([.. Encoding.Unicode.GetPreamble(), .. Encoding.Unicode.GetBytes("Producto\tPrecio\r\nPan\t100\r\n")], ".txt");
+        Assert.Equal(["Producto", "Precio"], unicode.Columns);
+        Assert.Equal("100", unicode.RowValues(0)["Precio"]);
     }
 
     [Fact]

@@ -68,6 +68,11 @@ public class ModelTests
         text.Text = "Precio";
         Assert.Contains(nameof(LabelObject.Summary), changed);
         Assert.Equal("Precio", text.Summary);
+
+        var code = new BarcodeObject { Symbology = Symbology.QrCode };
+        code.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        code.Symbology = Symbology.Code128;
+        Assert.Contains(nameof(BarcodeObject.Is2D), changed);
     }
 
     [Fact]
@@ -98,6 +103,14 @@ public class ModelTests
         var values = new Dictionary<string, string> { ["Lote"] = "A1" };
         Assert.Equal("A1-{Otro}", FieldResolver.Resolve("{lote}-{Otro}", values));
         Assert.Equal(["lote", "Otro"], FieldResolver.FieldNames("{lote}-{Otro}"));
+    }
+
+    [Fact]
+    public void CounterCountingDownPastZeroKeepsTheSignFirst()
+    {
+        var v = new LabelVariable { Kind = VariableKind.Counter, CounterStart = 1, CounterStep = -1, Digits = 3 };
+        Assert.Equal("001", v.ValueFor(0));
+        Assert.Equal("-001", v.ValueFor(2));
     }
 
     [Fact]

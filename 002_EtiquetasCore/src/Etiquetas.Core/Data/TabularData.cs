@@ -43,7 +43,7 @@ public sealed class TabularData
         List<string[]> table;
         try
         {
-            table = ext is ".csv" or ".txt" ? ReadCsv(File.ReadAllBytes(path)) : ReadExcel(path);
+            table = ext is ".csv" or ".txt" ? ReadCsv(ReadShared(path)) : ReadExcel(path);
         }
         catch (Exception ex) when (ex is not InvalidDataException)
         {
@@ -70,7 +70,7 @@ public sealed class TabularData
         // ExcelDataReader usa la página 1252 por omisión, también con .xlsx.
         if (Interlocked.Exchange(ref _codePagesRegistered, 1) == 0)
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        using var stream = File.OpenRead(path);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var reader = ExcelReaderFactory.CreateReader(stream);
         var table = new List<string[]>();
         while (reader.Read())
@@ -88,6 +88,15 @@ public sealed class TabularData
         return table;
     }
 
+    /// <summary>Lee el archivo aunque otro programa (Excel) lo tenga abierto para escribir.</summary>
+    private static byte[] ReadShared(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var copy = new MemoryStream();
+        stream.CopyTo(copy);
+        return copy.ToArray();
+    }
+
     /// <summary>Texto separado por ; , o tabulación (el que más aparece en la primera línea),
     /// con campos entre comillas donde "" es una comilla.</summary>
     private static List<string[]> ReadCsv(byte[] bytes)
@@ -95,11 +104,14 @@ public sealed class TabularData
         string text;
         try
         {
-            text = new UTF8Encoding(false, true).GetString(bytes);
+            text = bytes is [0xFF, 0xFE, ..] ? Encoding.Unicode.GetString(bytes) // "Texto Unicode" de Excel
+                : new UTF8Encoding(false, true).GetString(bytes);
         }
         catch (DecoderFallbackException)
         {
-            text = Encoding.Latin1.GetString(bytes); // planillas guardadas como "ANSI"
+            if (Interlocked.Exchange(ref _codePagesRegistered, 1) == 0)
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            text = Encoding.GetEncoding(1252).GetString(bytes); // planillas guardadas como "ANSI"
         }
         text = text.TrimStart('\uFEFF');
 
@@ -119,7 +131,7 @@ public sealed class TabularData
                 else if (i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; }
                 else quoted = false;
             }
-            else if (ch == '"') quoted = true;
+            else if (ch == '"' && cell.Length == 0) quoted = true;
             else if (ch == separator) { row.Add(cell.ToString()); cell.Clear(); }
             else if (ch == '\n')
             {

@@ -16,7 +16,7 @@ public partial class BarcodeObject : LabelObject
     [JsonIgnore]
     public bool Is2D => Symbology is Symbology.QrCode or Symbology.DataMatrix or Symbology.Pdf417;
 
-    [ObservableProperty] private Symbology symbology;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Is2D))] private Symbology symbology;
     [ObservableProperty] private string data = "123456789012";
     [ObservableProperty] private bool showText = true;
     [ObservableProperty] private string textFontFamily = "Arial";

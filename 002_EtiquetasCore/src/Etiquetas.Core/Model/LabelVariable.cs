@@ -27,8 +27,7 @@ public partial class LabelVariable : ObservableObject
     /// <summary>El valor del campo en la etiqueta número <paramref name="index"/> (desde 0).</summary>
     public string ValueFor(long index) => Kind switch
     {
-        VariableKind.Counter => (CounterStart + index * CounterStep).ToString(CultureInfo.InvariantCulture)
-                                    .PadLeft(Math.Max(0, Digits), '0'),
+        VariableKind.Counter => (CounterStart + index * CounterStep).ToString("D" + Math.Max(0, Digits), CultureInfo.InvariantCulture),
         VariableKind.Date => DateTime.Now.AddDays(DayOffset).AddMonths(MonthOffset)
                                  .ToString(string.IsNullOrWhiteSpace(DateFormat) ? "dd/MM/yyyy" : DateFormat, Spanish),
         _ => SampleValue,

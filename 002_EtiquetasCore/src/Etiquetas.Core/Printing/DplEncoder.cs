@@ -22,12 +22,12 @@ public sealed class DplEncoder : ILanguageEncoder
     }
 
     /// <summary><c>&lt;STX&gt;e</c> separación, <c>&lt;STX&gt;r</c> marca negra,
-    /// <c>&lt;STX&gt;c</c> continuo con su largo en décimas de mm.</summary>
+    /// <c>&lt;STX&gt;c</c> continuo con su largo en décimas de mm (en cero para los sensores).</summary>
     private static string Sensor(LabelDocument doc, PrintSettings settings) => settings.MediaType switch
     {
-        MediaType.BlackMark => $"{Stx}r\r",
+        MediaType.BlackMark => $"{Stx}c0000\r{Stx}r\r",
         MediaType.Continuous => Inv($"{Stx}c{Math.Clamp((int)Math.Round(doc.HeightMm * 10), 1, 9999):0000}\r"),
-        _ => $"{Stx}e\r",
+        _ => $"{Stx}c0000\r{Stx}e\r",
     };
 
     /// <summary>Letra de velocidad de DPL: A = 1 pulgada/s, cada letra suma media.</summary>
@@ -40,6 +40,9 @@ public sealed class DplEncoder : ILanguageEncoder
 
     public byte[] Label(MonoImage mono, LabelDocument doc, PrintSettings settings, int copies)
     {
+        // Cada fila de la imagen lleva su largo en dos cifras hexadecimales: como mucho 255 bytes.
+        if (mono.BytesPerRow > 0xFF)
+            throw new NotSupportedException($"En DPL a {settings.Dpi} dpi la etiqueta puede tener hasta {0xFF * 8 * 25.4 / settings.Dpi:0.#} mm de ancho.");
         var sb = new StringBuilder();
         sb.Append($"{Stx}IAAF{ImageName}\r");
         for (int y = 0; y < mono.Height; y++)

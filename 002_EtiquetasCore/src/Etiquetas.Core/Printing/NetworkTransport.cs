@@ -14,7 +14,10 @@ public sealed class NetworkTransport : IPrintTransport
         try
         {
             if (!_client.ConnectAsync(host, port).Wait(timeoutMs))
+            {
+                _client.Dispose();
                 throw new IOException($"La impresora {host}:{port} no responde.");
+            }
         }
         catch (AggregateException ex)
         {

@@ -189,15 +189,15 @@ public sealed class LabelRenderer : IDisposable
             }
             if (dot > 0)
             {
-                mw = Math.Max(1, MathF.Floor(mw / dot)) * dot;
-                mh = b.Symbology == Symbology.Pdf417 ? Math.Max(1, MathF.Floor(mh / dot)) * dot : mw;
+                mw = Math.Max(1, MathF.Floor(mw / dot + 1e-3f)) * dot;
+                mh = b.Symbology == Symbology.Pdf417 ? Math.Max(1, MathF.Floor(mh / dot + 1e-3f)) * dot : mw;
             }
             float left = rect.Left + (rect.Width - totalColumns * mw) / 2f + quiet * mw;
             float top = rect.Top + (rect.Height - totalRows * mh) / 2f + quiet * mh;
             if (dot > 0)
             {
-                left = MathF.Round(left / dot) * dot;
-                top = MathF.Round(top / dot) * dot;
+                left = rect.Left + MathF.Round((left - rect.Left) / dot) * dot;
+                top = rect.Top + MathF.Round((top - rect.Top) / dot) * dot;
             }
 
             for (int y = 0; y < matrix.Rows; y++)
@@ -224,13 +224,13 @@ public sealed class LabelRenderer : IDisposable
             float mw = rect.Width / totalColumns;
             if (dot > 0)
             {
-                mw = Math.Max(1, MathF.Floor(mw / dot)) * dot;
+                mw = Math.Max(1, MathF.Floor(mw / dot + 1e-3f)) * dot;
             }
             float barsWidth = totalColumns * mw;
             float left = rect.Left + (rect.Width - barsWidth) / 2f + quiet * mw;
             if (dot > 0)
             {
-                left = MathF.Round(left / dot) * dot;
+                left = rect.Left + MathF.Round((left - rect.Left) / dot) * dot;
             }
             float barsHeight = Math.Max(rect.Height - fontHeight, rect.Height * 0.3f);
 
