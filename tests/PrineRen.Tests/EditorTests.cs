@@ -84,6 +84,13 @@ public class EditorTests
         var rect = Assert.IsType<RectangleObject>(Assert.Single(vm.Document.Objects));
         Assert.Equal((10, 10, 30, 20), (rect.X, rect.Y, rect.Width, rect.Height));
         Assert.Equal("", vm.ActiveTool);
+
+        vm.SelectToolCommand.Execute("linea"); // con el imán, la caja de una línea recta no tiene alto
+        window.MouseDown(At(10, 40), MouseButton.Left);
+        window.MouseMove(At(40, 40.2));
+        window.MouseUp(At(40, 40.2), MouseButton.Left);
+        var line = Assert.IsType<LineObject>(vm.Document.Objects[^1]);
+        Assert.Equal((10, 40, 30), (line.X, line.Y, line.Width));
     }
 
     [AvaloniaFact]
@@ -93,11 +100,12 @@ public class EditorTests
         var a = new RectangleObject { X = 0, Width = 10, Height = 10 };
         var b = new RectangleObject { X = 30, Width = 10, Height = 10 };
         var c = new RectangleObject { X = 80, Width = 10, Height = 10 };
-        foreach (var o in new[] { a, b, c }) vm.Document.Objects.Add(o);
+        var locked = new RectangleObject { X = 20, Width = 10, Height = 10, Locked = true };
+        foreach (var o in new[] { a, b, c, locked }) vm.Document.Objects.Add(o);
         vm.SelectAllCommand.Execute(null);
         b.X = 60;
         vm.DistributeCommand.Execute("horizontal");
-        Assert.Equal(40, b.X);
+        Assert.Equal((40, 20), (b.X, locked.X));
         vm.AlignCommand.Execute("derecha");
         Assert.All(new[] { a, b, c }, o => Assert.Equal(80, o.X));
 
@@ -141,6 +149,32 @@ public class EditorTests
         vm.RedoCommand.Execute(null);
         Assert.Empty(vm.Document.Objects);
         Assert.False(vm.IsDirty); // igual que al abrir: nada que guardar
+    }
+
+    [AvaloniaFact]
+    public async Task ACopiedImageIsPastedWithItsPictureIntoANewLabel()
+    {
+        var vm = new MainViewModel(new ScriptedDialogs());
+        string id = vm.Document.AddImage([1, 2, 3], "png");
+        vm.Document.Objects.Add(new ImageObject { ImageId = id });
+        vm.SelectAllCommand.Execute(null);
+        await vm.CopyCommand.ExecuteAsync(null);
+        await vm.NewCommand.ExecuteAsync(null);
+        await vm.PasteCommand.ExecuteAsync(null);
+        Assert.IsType<ImageObject>(Assert.Single(vm.Document.Objects));
+        Assert.Equal([1, 2, 3], vm.Document.Images[id]);
+    }
+
+    [AvaloniaFact]
+    public void ArrowKeysInAPropertyListDoNotMoveTheObject()
+    {
+        var (window, vm) = Open();
+        vm.InsertTextCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        double y = vm.SelectedObject.Y;
+        window.GetVisualDescendants().OfType<ComboBox>().First(c => c.ItemsSource == Options.TextAligns).Focus();
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+        Assert.Equal(y, vm.SelectedObject.Y);
     }
 
     [AvaloniaFact]

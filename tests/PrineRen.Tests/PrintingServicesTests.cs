@@ -165,7 +165,8 @@ public class PrintingServicesTests
     public async Task PrintsToAPrnFile()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("prineren-").FullName, "numeradas.prn");
-        var vm = new PrintViewModel(Numbered(), "Numeradas") { LabelCount = 2 };
+        var doc = Numbered();
+        var vm = new PrintViewModel(doc, "Numeradas") { LabelCount = 2 };
         vm.SelectedPrinter = vm.Printers.Single(p => p.Kind == PrinterKind.File);
         string? asked = null;
         vm.PickPrintFile = ext => Task.FromResult<string?>((asked = ext) == ".prn" ? path : null);
@@ -175,6 +176,7 @@ public class PrintingServicesTests
         Assert.Equal(("Listo.", ".prn"), (vm.Status, asked));
         var job = File.ReadAllText(path, Encoding.Latin1);
         Assert.Equal(2, job.Split("^XA^FO0,0^GFA").Length - 1);
+        Assert.Equal(PrinterConnection.Network, doc.Print.Connection); // la etiqueta sigue con su impresora
     }
 
     [AvaloniaFact]
@@ -217,6 +219,11 @@ public class PrintingServicesTests
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.StartsWith("Etiqueta 3 de 3", vm.PreviewText);
         Assert.NotSame(first, vm.Preview);
+
+        vm.LabelCount = 2;
+        await Task.Delay(400);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.StartsWith("Etiqueta 2 de 2", vm.PreviewText);
     }
 
     [AvaloniaFact]

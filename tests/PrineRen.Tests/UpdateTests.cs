@@ -82,7 +82,7 @@ public class UpdateTests : IDisposable
     [Fact]
     public async Task NewerVersionIsOffered()
     {
-        using var site = new Site("99.0.0");
+        using var site = new Site("99.0");
         var published = await UpdateService.CheckAsync();
         Assert.NotNull(published);
         Assert.Equal(new Version(99, 0, 0), published.Version);

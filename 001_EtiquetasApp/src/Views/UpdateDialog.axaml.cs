@@ -76,7 +76,7 @@ public partial class UpdateDialog : Window
         ProgressPanel.IsVisible = true;
         ProgressText.Text = "Descargando…";
         LaterButton.Content = "Cancelar";
-        _cancel = new CancellationTokenSource();
+        var cancel = _cancel = new CancellationTokenSource();
         try
         {
             var progress = new Progress<double>(p =>
@@ -88,7 +88,7 @@ public partial class UpdateDialog : Window
             ProgressText.Text = "Listo. Se va a cerrar el programa para instalar la versión nueva.";
             Close(path);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) // no el plazo de la descarga
         {
             Close(null);
         }

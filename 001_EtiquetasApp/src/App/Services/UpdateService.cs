@@ -32,7 +32,8 @@ public static class UpdateService
         var address = new Uri(string.IsNullOrWhiteSpace(configured) ? VersionDocumentUrl : configured.Trim());
         string json = await Http.GetStringAsync(address);
         var published = PublishedVersion.Parse(json, address);
-        return Normalize(published.Version) > CurrentVersion ? published : null;
+        var version = Normalize(published.Version);
+        return version > CurrentVersion ? published with { Version = version } : null;
     }
 
     /// <summary>

@@ -16,6 +16,7 @@ namespace Etiquetas.App.ViewModels;
 public partial class MainViewModel : ObservableObject
 {
     private const string ClipboardPrefix = "ETIQUETAS-OBJETOS:";
+    private Dictionary<string, byte[]> _copiedImages = new();
     private readonly IDialogService _dialogs;
     private readonly DispatcherTimer _checkpointTimer;
     private DocumentChangeTracker _tracker;
@@ -351,7 +352,13 @@ public partial class MainViewModel : ObservableObject
         if (obj is null)
             return;
 
-        if (mm.Width >= 1 && mm.Height >= 1)
+        bool dibujada = obj switch
+        {
+            LineObject { Direction: LineDirection.Horizontal } => mm.Width >= 1,
+            LineObject { Direction: LineDirection.Vertical } => mm.Height >= 1,
+            _ => mm.Width >= 1 && mm.Height >= 1,
+        };
+        if (dibujada)
         {
             obj.Width = Math.Round(mm.Width, 2);
             obj.Height = obj is LineObject { Direction: LineDirection.Horizontal } ? obj.Height : Math.Round(mm.Height, 2);
@@ -512,6 +519,9 @@ public partial class MainViewModel : ObservableObject
         var objetos = SelectionInOrder();
         if (objetos.Count == 0)
             return;
+        // Las imágenes viven en el documento: se guardan para pegarlas en otro.
+        _copiedImages = objetos.OfType<ImageObject>().Select(i => i.ImageId).Distinct()
+            .Where(Document.Images.ContainsKey).ToDictionary(id => id, id => Document.Images[id]);
         await _dialogs.SetClipboardTextAsync(ClipboardPrefix + LabelFile.SerializeObjects(objetos));
     }
 
@@ -549,6 +559,8 @@ public partial class MainViewModel : ObservableObject
                         o.X += 2;
                         o.Y += 2;
                     }
+                    if (o is ImageObject imagen && _copiedImages.TryGetValue(imagen.ImageId, out var bytes))
+                        Document.Images.TryAdd(imagen.ImageId, bytes);
                     Document.Objects.Add(o);
                     SelectedObjects.Add(o);
                 }
@@ -666,7 +678,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void Distribute(string how)
     {
-        var objs = SelectedObjects.ToList();
+        var objs = SelectedObjects.Where(o => !o.Locked).ToList();
         if (objs.Count < 3)
             return;
 

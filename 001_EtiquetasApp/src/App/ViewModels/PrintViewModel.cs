@@ -176,7 +176,12 @@ public partial class PrintViewModel : ObservableObject
     private PrintSettings CurrentSettings() => new()
     {
         Language = (PrinterLanguage)Language.Value,
-        Connection = SelectedPrinter.Kind == PrinterKind.Network ? PrinterConnection.Network : PrinterConnection.Windows,
+        Connection = SelectedPrinter.Kind switch
+        {
+            PrinterKind.Network => PrinterConnection.Network,
+            PrinterKind.Windows => PrinterConnection.Windows,
+            _ => _doc.Print.Connection, // al archivo: la etiqueta sigue anotando su impresora
+        },
         PrinterName = SelectedPrinter.Kind == PrinterKind.Windows ? SelectedPrinter.Name : _doc.Print.PrinterName,
         NetworkHost = NetworkHost?.Trim() ?? "",
         NetworkPort = NetworkPort <= 0 ? 9100 : NetworkPort,
@@ -500,7 +505,7 @@ public partial class PrintViewModel : ObservableObject
     partial void OnOffsetYChanged(double value) => SchedulePreview();
     partial void OnUpsideDownChanged(bool value) => SchedulePreview();
     partial void OnFirstRowChanged(int value) { PreviewIndex = 0; SchedulePreview(); }
-    partial void OnLastRowChanged(int value) => SchedulePreview();
-    partial void OnLabelCountChanged(int value) => SchedulePreview();
+    partial void OnLastRowChanged(int value) { PreviewIndex = System.Math.Min(PreviewIndex, PreviewCount - 1); SchedulePreview(); }
+    partial void OnLabelCountChanged(int value) { PreviewIndex = System.Math.Min(PreviewIndex, PreviewCount - 1); SchedulePreview(); }
     partial void OnPreviewIndexChanged(int value) => SchedulePreview();
 }

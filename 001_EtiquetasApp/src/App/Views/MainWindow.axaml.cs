@@ -149,10 +149,10 @@ public partial class MainWindow : Window, IDialogService
     /// <summary>Consulta silenciosa al abrir.</summary>
     private async Task CheckForUpdatesInBackgroundAsync()
     {
-        AppSettings settings = AppSettings.Load();
         try
         {
             Etiquetas.Core.Updates.PublishedVersion? latest = await UpdateService.CheckAsync();
+            AppSettings settings = AppSettings.Load(); // después de la consulta: otra ventana pudo guardar mientras
             settings.LastUpdateCheckUtc = DateTime.UtcNow;
             settings.Save();
             if (latest is null || settings.SkippedVersion == latest.Version.ToString(3)) return;
@@ -255,7 +255,7 @@ public partial class MainWindow : Window, IDialogService
 
     private static bool IsTextInput(object? element)
     {
-        if (element is TextBox) return true;
+        if (element is TextBox or ComboBox) return true;
         return element is Avalonia.Visual visual && visual.FindAncestorOfType<TextBox>() is not null;
     }
 

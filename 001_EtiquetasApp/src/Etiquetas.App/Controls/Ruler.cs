@@ -86,7 +86,7 @@ public sealed class Ruler : Control
 
             if (!isMajor)
                 continue;
-            var ft = new FormattedText(Math.Round(mm).ToString(CultureInfo.InvariantCulture),
+            var ft = new FormattedText(((long)Math.Round(mm)).ToString(CultureInfo.InvariantCulture),
                 CultureInfo.CurrentCulture, FlowDirection.LeftToRight, Font, 9, Brushes.DimGray);
             if (h)
                 ctx.DrawText(ft, new Point(p + 2, 1));
