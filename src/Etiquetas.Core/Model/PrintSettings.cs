@@ -4,7 +4,7 @@ namespace Etiquetas.Core.Model;
 
 /// <summary>
 /// Configuración de impresión guardada con el diseño: la impresora concreta,
-/// los parámetros del driver pegados por el usuario (se guardan tal cual) y
+/// los ajustes del driver de Windows elegidos por el usuario y
 /// opciones generales de papel y calibración.
 /// </summary>
 public partial class PrintSettings : ObservableObject
@@ -31,9 +31,9 @@ public partial class PrintSettings : ObservableObject
     [ObservableProperty] private int lastCopies = 1;
     [ObservableProperty] private int lastLabelCount = 1;
 
-    /// <summary>Líneas "clave=valor" de ajustes avanzados específicos del driver.</summary>
+    /// <summary>Ajustes propios del driver de Windows (su DEVMODE), en Base64.</summary>
     [ObservableProperty] private string driverSettings = "";
 
-    /// <summary>Bloque crudo de pares clave = valor del driver, pegado tal cual.</summary>
+    /// <summary>Impresora de Windows a la que pertenecen esos ajustes del driver.</summary>
     [ObservableProperty] private string driverSettingsPrinter = "";
 }

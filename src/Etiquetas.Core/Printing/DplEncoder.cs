@@ -42,7 +42,7 @@ public sealed class DplEncoder : ILanguageEncoder
     {
         // Cada fila de la imagen lleva su largo en dos cifras hexadecimales: como mucho 255 bytes.
         if (mono.BytesPerRow > 0xFF)
-            throw new NotSupportedException($"En DPL a {settings.Dpi} dpi la etiqueta puede tener hasta {0xFF * 8 * 25.4 / settings.Dpi:0.#} mm de ancho.");
+            throw new NotSupportedException($"En DPL a {settings.Dpi} dpi la etiqueta puede tener hasta {Units.DotsToMm(0xFF * 8, settings.Dpi):0.#} mm de ancho.");
         var sb = new StringBuilder();
         sb.Append($"{Stx}IAAF{ImageName}\r");
         for (int y = 0; y < mono.Height; y++)

@@ -1,6 +1,5 @@
 using Etiquetas.Core.Model;
 using System.Globalization;
-using FS = System.FormattableString;
 
 namespace Etiquetas.Core.Printing;
 
@@ -14,5 +13,5 @@ public static class LanguageEncoders
         _ => new ZplEncoder(),
     };
 
-    internal static string Inv(FS s) => s.ToString(CultureInfo.InvariantCulture);
+    internal static string Inv(FormattableString s) => s.ToString(CultureInfo.InvariantCulture);
 }

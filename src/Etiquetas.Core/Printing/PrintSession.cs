@@ -140,8 +140,8 @@ public static class PrintJob
         foreach (var barcode in doc.Objects.OfType<BarcodeObject>())
         {
             string data = FieldResolver.Resolve(barcode.Data, values);
-            if (BarcodeEncoder.Encode(barcode.Symbology, data, barcode.ErrorLevel, out string provoke) is null)
-                problems.Add($"{BarcodeEncoder.DisplayName(barcode.Symbology)} \"{data}\": {provoke}");
+            if (BarcodeEncoder.Encode(barcode.Symbology, data, barcode.ErrorLevel, out string? error) is null)
+                problems.Add($"{BarcodeEncoder.DisplayName(barcode.Symbology)} \"{data}\": {error}");
         }
         return problems;
     }

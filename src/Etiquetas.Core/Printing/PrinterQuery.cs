@@ -45,7 +45,7 @@ public static partial class PrinterQuery
     /// <summary>Reads the label length from the first ~HS record.</summary>
     private static MediaMeasurement? ParseZpl(string response, int dpi)
     {
-        string record = response.Split(Etx)[0].Trim('\x02', '\r', '\n', ' ');
+        string record = response.Split(Etx)[0].Trim(Stx, '\r', '\n', ' ');
         string[] fields = record.Split(',');
         if (fields.Length < 4 || !int.TryParse(fields[3].Trim(), out int length) || length <= 0)
             return null;

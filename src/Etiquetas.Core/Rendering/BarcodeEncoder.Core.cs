@@ -8,7 +8,7 @@ using ZXing.QrCode.Internal;
 namespace Etiquetas.Core.Rendering;
 
 /// <summary>
-/// La mitad que codifica: valida el dato, completa el dígito verificador y arma la matriz de
+/// Codificación: valida el dato, completa el dígito verificador y arma la matriz de
 /// módulos con ZXing, sin margen (el margen blanco lo agrega LabelRenderer).
 /// </summary>
 public static partial class BarcodeEncoder

@@ -67,9 +67,9 @@ public static class LabelFile
             document = JsonSerializer.Deserialize<LabelDocument>(es, JsonOptions)
                 ?? throw new InvalidDataException("El archivo de etiqueta está vacío.");
 
-        if (document.FormatVersion > 1)
+        if (document.FormatVersion > LabelDocument.CurrentFormatVersion)
             throw new InvalidDataException(
-                $"La etiqueta se guardó con una versión más nueva del programa. Actualizá el programa para abrirla.");
+                "La etiqueta se guardó con una versión más nueva del programa. Actualizá el programa para abrirla.");
 
         foreach (var e in archive.Entries.Where(e => e.FullName.StartsWith(ImagesFolder) && e.Length > 0))
         {
