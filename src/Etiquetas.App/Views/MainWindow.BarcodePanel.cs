@@ -8,7 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Etiquetas.App.ViewModels;
 using Etiquetas.Core.Model;
-using IconView = Etiquetas.App.Controls.Icon;
+using IconControl = Etiquetas.App.Controls.Icon;
 
 namespace Etiquetas.App.Views;
 
@@ -70,8 +70,8 @@ public partial class MainWindow : Window, Services.IDialogService
         insertField.Click += OnInsertFieldClick;
         ToolTip.SetTip(insertField, "Insertar fecha, contador u otro campo donde está el cursor");
         var insertContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
-        var fieldIcon = new IconView();
-        fieldIcon.SetValue(IconView.DataProperty, this.FindResource("IconField"));
+        var fieldIcon = new IconControl();
+        fieldIcon.SetValue(IconControl.DataProperty, this.FindResource("IconField"));
         fieldIcon.Width = 15;
         fieldIcon.Height = 15;
         insertContent.Children.Add(fieldIcon);

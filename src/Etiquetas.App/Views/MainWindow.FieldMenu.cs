@@ -1,5 +1,3 @@
-#pragma warning disable 1584,1711,1572,1581,1580,1590
-#pragma warning restore 1584,1711,1572,1581,1580,1590
 namespace Etiquetas.App.Views {
     using System;
     using Avalonia;
@@ -10,15 +8,11 @@ namespace Etiquetas.App.Views {
     using Avalonia.Interactivity;
     using Avalonia.Media;
     using Avalonia.Controls.Primitives;
-    using Etiquetas.App.Views;
     using Etiquetas.App.Services;
     using Etiquetas.App.Controls;
     using Etiquetas.Core.Model;
     
     
-    /// <summary>
-    /// MainWindow
-    /// </summary>
     public partial class MainWindow : Window, IDialogService
     {
 
@@ -60,7 +54,7 @@ namespace Etiquetas.App.Views {
             public string kind;
             public MainWindow.FieldMenuContext context;
 
-            internal void OnClick(object a, RoutedEventArgs b) => context.InsertToken(context.owner._vm.EnsureField(kind));
+            internal void OnClick(object? sender, RoutedEventArgs e) => context.InsertToken(context.owner._vm.EnsureField(kind));
         }
     }
 }

@@ -1,6 +1,3 @@
-#pragma warning disable CS0109
-
-#nullable enable
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;

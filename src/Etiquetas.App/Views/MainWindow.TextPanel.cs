@@ -74,10 +74,10 @@ public partial class MainWindow : Window, IDialogService
         usedVariables.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("FieldsInSelection"));
         usedVariables.ItemTemplate = this.FindResource("VariableEditor") as IDataTemplate;
         usedFields.Children.Add(usedVariables);
-        var usedBuiltInFields = new ItemsControl();
-        usedBuiltInFields.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("MissingFields"));
-        usedBuiltInFields.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildUnknownFieldItem());
-        usedFields.Children.Add(usedBuiltInFields);
+        var unknownFields = new ItemsControl();
+        unknownFields.Bind(ItemsControl.ItemsSourceProperty, WindowViewModel("MissingFields"));
+        unknownFields.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildUnknownFieldItem());
+        usedFields.Children.Add(unknownFields);
         panel.Children.Add(usedFields);
 
         panel.Children.Add(new TextBlock { Classes = { "section" }, Text = "Fuente" });

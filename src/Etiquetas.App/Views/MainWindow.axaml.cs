@@ -75,8 +75,8 @@ public partial class MainWindow : Window, IDialogService
             TextObject => BuildTextPropertiesPanel(),
             BarcodeObject => BuildBarcodePanel(),
             ImageObject => BuildImageSection(),
-            EllipseObject => (Control)XamlClosure_2.Build_10(null!),
-            LineObject => (Control)XamlClosure_2.Build_11(null!),
+            EllipseObject => BuildEllipsePanel(),
+            LineObject => BuildLinePanel(),
             _ => null,
         };
         if (panel is not null) panel.DataContext = selected;
