@@ -228,7 +228,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task<bool> SaveAsAsync()
     {
-        var path = await _dialogs.PickSaveFileAsync("Guardar etiqueta", DocumentName, ".etq", "Etiquetas");
+        var path = await _dialogs.PickSaveFileAsync("Guardar etiqueta", DocumentName, LabelFile.Extension, "Etiquetas");
         return path != null && await SaveToAsync(path);
     }
 
@@ -236,8 +236,8 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            if (!path.EndsWith(".etq", StringComparison.OrdinalIgnoreCase))
-                path += ".etq";
+            if (!path.EndsWith(LabelFile.Extension, StringComparison.OrdinalIgnoreCase))
+                path += LabelFile.Extension;
             LabelFile.Save(Document, path);
             FilePath = path;
             _history.MarkSaved(Document);
@@ -422,13 +422,13 @@ public partial class MainViewModel : ObservableObject
             byte[] bytes = await File.ReadAllBytesAsync(path);
             using var codec = SkiaSharp.SKCodec.Create(new MemoryStream(bytes)) ?? throw new InvalidDataException("El archivo no es una imagen que se pueda leer.");
             string id = Document.AddImage(bytes, Path.GetExtension(path));
-            double mm = Units.DotsToMm(codec.Info.Width, Document.Print.Dpi);
+            double mmAncho = Units.DotsToMm(codec.Info.Width, Document.Print.Dpi);
             double mmAlto = Units.DotsToMm(codec.Info.Height, Document.Print.Dpi);
-            double escala = Math.Min(1, Math.Min(Document.WidthMm * 0.8 / mm, Document.HeightMm * 0.8 / mmAlto));
+            double escala = Math.Min(1, Math.Min(Document.WidthMm * 0.8 / mmAncho, Document.HeightMm * 0.8 / mmAlto));
             AddObject(new ImageObject
             {
                 ImageId = id,
-                Width = Math.Round(mm * escala, 1),
+                Width = Math.Round(mmAncho * escala, 1),
                 Height = Math.Round(mmAlto * escala, 1),
                 Name = Path.GetFileNameWithoutExtension(path),
             });
@@ -571,8 +571,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         // Texto suelto: se pega como un campo de texto.
-        var text1 = new TextObject { Text = text.Trim(), Width = Math.Min(60, Document.WidthMm - 4), Height = 10 };
-        AddObject(text1);
+        AddObject(new TextObject { Text = text.Trim(), Width = Math.Min(60, Document.WidthMm - 4), Height = 10 });
     }
 
     [RelayCommand]

@@ -31,7 +31,7 @@ public static class Options
     static FontChoice[] BuildFonts()
     {
         var bundled = FontRegistry.BundledFamilies; // lo que trae la app, en orden
-        var windows = SKFontManager.Default.FontFamilies
+        var systemFamilies = SKFontManager.Default.FontFamilies
             .Where(f => !f.StartsWith('.')
                         && !FontRegistry.IsBundled(f)
                         && !Pinned.Contains(f, StringComparer.OrdinalIgnoreCase))
@@ -41,7 +41,7 @@ public static class Options
         return Pinned.Select(f => new FontChoice(
                 f, false, true))
             .Concat(bundled.Select(f => new FontChoice(f, true)))
-            .Concat(windows.Select(f => new FontChoice(f, false)))
+            .Concat(systemFamilies.Select(f => new FontChoice(f, false)))
             .ToArray();
     }
 
@@ -129,8 +129,8 @@ public sealed record FontChoice(string Name, bool IsBundled, bool IsWindows = fa
 {
     public FontFamily Preview { get; } = IsBundled
         ? new($"avares://PrineRen/Fonts#{Name}")
-        : IsWindows && FontRegistry.SubstituteFor(Name) is { } ok
-            ? new($"{Name}, avares://PrineRen/Fonts#{ok}")
+        : IsWindows && FontRegistry.SubstituteFor(Name) is { } substitute
+            ? new($"{Name}, avares://PrineRen/Fonts#{substitute}")
             : new(Name);
 
     public override string ToString() => Name;

@@ -487,7 +487,7 @@ public partial class PrintViewModel : ObservableObject
         {
             return;
         }
-        // Impresora nueva: adivinar lenguaje y resolución por el nombre (J100e → ESC/POS, Elfin…).
+        // Impresora nueva: adivinar lenguaje y resolución por el nombre (ZDesigner → ZPL, TSC → TSPL, «300 dpi» → 300…).
         var guess = PrinterDetection.Guess(value.Name);
         if (guess.Language.HasValue)
         {
