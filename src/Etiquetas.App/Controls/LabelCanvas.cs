@@ -63,7 +63,7 @@ public sealed class LabelCanvas : Control
 		AvaloniaProperty.Register<LabelCanvas, double>(nameof(GridSize), 1.0);
 
 	/// <summary>
-	/// The object type the next drag creates (TypeIds.Text …), or empty for click editing.
+	/// The object type the next drag creates ("texto", "codigo", "qr" … as MainViewModel.CreateForTool reads them), or empty for click editing.
 	/// Bound — not an exposed field — so it cannot be left stale by the toolbox.
 	/// </summary>
 	public static readonly StyledProperty<string> ActiveToolProperty =
@@ -189,7 +189,7 @@ public sealed class LabelCanvas : Control
 
 	/// <summary>
 	/// The selection, whether it's a single object or a SelectedObjects collection. Falls back to
-	/// <see cref="SelectedObject"/>, so every existing single-selection path stays unchanged.
+	/// <see cref="SelectedObject"/> when no SelectedObjects collection is bound.
 	/// </summary>
 	private IList<LabelObject> Selection
 	{
@@ -201,11 +201,9 @@ public sealed class LabelCanvas : Control
 			}
 			if (SelectedObject is { } single)
 			{
-				List<LabelObject> result = [single];
-				return result;
+				return [single];
 			}
-			List<LabelObject> result2 = new();
-			return result2;
+			return [];
 		}
 	}
 
@@ -612,7 +610,7 @@ public sealed class LabelCanvas : Control
 		}
 	}
 
-	// Order matches Handle.
+	// Index order (0 = top-left, clockwise) is the one HitHandle, ResizeFrame and UpdateCursor use.
 	private static Point[] HandlePoints(Rect r) =>
 	[
 		r.TopLeft,
@@ -691,8 +689,7 @@ public sealed class LabelCanvas : Control
 		for (int i = Document.Objects.Count - 1; i >= 0; i--)
 		{
 			LabelObject o = Document.Objects[i];
-			Rect frame = Frame(o);
-			frame = frame.Inflate(slop);
+			Rect frame = Frame(o).Inflate(slop);
 			if (frame.Contains(mm))
 			{
 				return o;
