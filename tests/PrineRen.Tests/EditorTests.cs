@@ -75,6 +75,9 @@ public class EditorTests
         var canvas = Find<LabelCanvas>(window, "Canvas");
         vm.SelectToolCommand.Execute("rectangulo");
         Point At(double xMm, double yMm) => canvas.TranslatePoint(canvas.LabelOrigin + new Point(xMm, yMm) * canvas.PixelsPerMm, window)!.Value;
+        SkiaSharp.SKPicture? Picture() => (SkiaSharp.SKPicture?)typeof(LabelCanvas).GetField("_picture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(canvas);
+        window.CaptureRenderedFrame();
+        var emptyLabel = Picture()!;
 
         window.MouseDown(At(10, 10), MouseButton.Left);
         window.MouseMove(At(20, 15));
@@ -84,6 +87,10 @@ public class EditorTests
         var rect = Assert.IsType<RectangleObject>(Assert.Single(vm.Document.Objects));
         Assert.Equal((10, 10, 30, 20), (rect.X, rect.Y, rect.Width, rect.Height));
         Assert.Equal("", vm.ActiveTool);
+        window.CaptureRenderedFrame();
+        canvas.InvalidateVisual();
+        window.CaptureRenderedFrame();
+        Assert.Equal(IntPtr.Zero, emptyLabel.Handle); // el dibujo reemplazado se libera
 
         vm.SelectToolCommand.Execute("linea"); // con el imán, la caja de una línea recta no tiene alto
         window.MouseDown(At(10, 40), MouseButton.Left);

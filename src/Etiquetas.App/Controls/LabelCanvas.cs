@@ -74,6 +74,12 @@ public sealed class LabelCanvas : Control
 	/// <summary>The rendered label. Rebuilt only when the document changes.</summary>
 	private SKPicture? _picture;
 
+	/// <summary>
+	/// The picture replaced since the last render. The render thread may still draw it, so the
+	/// next draw operation frees it once Avalonia disposes that operation.
+	/// </summary>
+	private SKPicture? _oldPicture;
+
 	private DragMode _drag = DragMode.None;
 
 	private int _handle;
@@ -253,6 +259,7 @@ public sealed class LabelCanvas : Control
 
 	private void OnDocumentChanged()
 	{
+		_oldPicture ??= _picture;
 		_picture = null;
 		InvalidateMeasure();
 		InvalidateArrange();
@@ -364,6 +371,7 @@ public sealed class LabelCanvas : Control
 		ApplyEditorStyle();
 		VisualChildren.Add(_editor);
 		LogicalChildren.Add(_editor);
+		_oldPicture ??= _picture;
 		_picture = null;
 		InvalidateMeasure();
 		InvalidateArrange();
@@ -401,6 +409,7 @@ public sealed class LabelCanvas : Control
 		_editing = null;
 		VisualChildren.Remove(editor);
 		LogicalChildren.Remove(editor);
+		_oldPicture ??= _picture;
 		_picture = null;
 		InvalidateVisual();
 		TextEditEnded?.Invoke(this, EventArgs.Empty);
@@ -529,8 +538,9 @@ public sealed class LabelCanvas : Control
 		// The recorded picture is drawn on the render thread, moved to the label origin
 		// and scaled from millimetres to screen pixels.
 		context.Custom(new SkiaDrawOperation(
-			new Rect(Bounds.Size), _picture, _origin, PixelsPerMm,
+			new Rect(Bounds.Size), _picture, _oldPicture, _origin, PixelsPerMm,
 			doc.WidthMm, doc.HeightMm, ShowGrid ? GridSize : 0));
+		_oldPicture = null;
 
 		// Label border.
 		context.DrawRectangle(new Pen(new SolidColorBrush(Color.FromRgb(150, 150, 150)), 1), labelRect);
@@ -1031,6 +1041,7 @@ public sealed class LabelCanvas : Control
 	private sealed class SkiaDrawOperation(
 		Rect bounds,
 		SKPicture picture,
+		SKPicture? replacedPicture,
 		Point origin,
 		double scale,
 		double widthMm,
@@ -1045,7 +1056,9 @@ public sealed class LabelCanvas : Control
 
 		public void Dispose()
 		{
-			// The picture is recorded once per document and owned elsewhere.
+			// The picture is recorded once per document and owned elsewhere. The one it
+			// replaced was drawn only by operations disposed before this one.
+			replacedPicture?.Dispose();
 		}
 
 		public void Render(ImmediateDrawingContext context)
