@@ -101,12 +101,16 @@ public sealed class WindowsSpoolerTransport : IPrintTransport
                 _printer = nint.Zero;
         }
         if (_printer == nint.Zero && !OpenPrinter(printerName, out _printer, nint.Zero))
-            throw new IOException($"No se pudo abrir la impresora \"{printerName}\". {LastError()}");
+        {
+            string why = LastError();
+            Marshal.FreeHGlobal(_devMode);
+            throw new IOException($"No se pudo abrir la impresora \"{printerName}\". {why}");
+        }
         var info = new DOC_INFO_1 { pDocName = documentName, pOutputFile = null, pDataType = "RAW" };
         if (StartDocPrinter(_printer, 1, ref info) == 0)
         {
             string why = LastError();
-            ClosePrinter(_printer); _printer = nint.Zero;
+            Dispose();
             throw new IOException($"La impresora no aceptó el trabajo. {why}");
         }
         _docStarted = true;
