@@ -75,9 +75,8 @@ public class EditorTests
         var canvas = Find<LabelCanvas>(window, "Canvas");
         vm.SelectToolCommand.Execute("rectangulo");
         Point At(double xMm, double yMm) => canvas.TranslatePoint(canvas.LabelOrigin + new Point(xMm, yMm) * canvas.PixelsPerMm, window)!.Value;
-        SkiaSharp.SKPicture? Picture() => (SkiaSharp.SKPicture?)typeof(LabelCanvas).GetField("_picture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(canvas);
         window.CaptureRenderedFrame();
-        var emptyLabel = Picture()!;
+        var emptyLabel = (SkiaSharp.SKPicture)typeof(LabelCanvas).GetField("_picture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(canvas)!;
 
         window.MouseDown(At(10, 10), MouseButton.Left);
         window.MouseMove(At(20, 15));
